@@ -92,6 +92,34 @@ namespace RadarService {
 		}
 
 		/// <summary>
+		/// Starts drawing: the radar follows the 3D view and ticks every second.
+		/// </summary>
+		void OnLoginComplete(object sender, EventArgs e) {
+			RegionChange3D += OnRegionChange3D;
+			GraphicsReset += OnGraphicsReset;
+			tmrTicker = new TimerClass();
+			tmrTicker.Timeout += Tick;
+			tmrTicker.Start(1000);
+		}
+
+		protected override void Shutdown() {
+			if (tmrTicker != null) {
+				tmrTicker.Stop();
+				tmrTicker.Timeout -= Tick;
+			}
+			Core.CharacterFilter.LoginComplete -= OnLoginComplete;
+			Core.WorldFilter.ReleaseObject -= OnReleaseObject;
+			Core.CharacterFilter.ChangePortalMode -= OnChangePortalMode;
+			RegionChange3D -= OnRegionChange3D;
+			GraphicsReset -= OnGraphicsReset;
+			if (hudRadar != null) {
+				hudRadar.Enabled = false;
+				Host.Render.RemoveHud(hudRadar);
+			}
+			instance = null;
+		}
+
+		/// <summary>
 		/// Only retries a cell lookup that failed earlier; otherwise it does nothing.
 		/// </summary>
 		void OnChangePortalMode(object sender, ChangePortalModeEventArgs e) {
@@ -528,6 +556,26 @@ namespace RadarService {
 					toReturn.AddColor(colors[i]);
 			lstLineTypes.Add(toReturn);
 			return toReturn;
+		}
+
+		/// <summary>
+		/// Finds a RadarObjType that the calling plugin created with CreateType, CreateBlip, or CreateBorder
+		/// </summary>
+		/// <param name="name">Name the type was created with</param>
+		/// <returns>The calling plugin's RadarObjType of that name, or null if there is none</returns>
+		public RadarObjType FindType(string name) {
+			string plugin = Assembly.GetCallingAssembly().GetName().Name;
+			return lstTypes.Find(type => type.Name == name && type.Plugin == plugin);
+		}
+
+		/// <summary>
+		/// Finds a RadarLineType that the calling plugin created with CreateLine
+		/// </summary>
+		/// <param name="name">Name the type was created with</param>
+		/// <returns>The calling plugin's RadarLineType of that name, or null if there is none</returns>
+		public RadarLineType FindLineType(string name) {
+			string plugin = Assembly.GetCallingAssembly().GetName().Name;
+			return lstLineTypes.Find(type => type.Name == name && type.Plugin == plugin);
 		}
 
 		internal IntPtr GetPhysicsObject(int objectId) {
