@@ -857,14 +857,14 @@ namespace RadarService {
 				fill = Color.FromArgb(fill.R / 2, fill.G / 2, fill.B / 2);
 				border = Color.FromArgb(border.R / 2, border.G / 2, border.B / 2);
 			}
-			int bp = BlipPattern;
-			int bop = BorderPattern;
+			int blipPattern = BlipPattern;
+			int borderPattern = BorderPattern;
 			for (int i = 0; i < 25; i++) {
-				if ((bp & (1 << i)) > 0)
+				if ((blipPattern & (1 << i)) > 0)
 					toDrawOn.SetPixel(x + blipX[i], y + blipY[i], fill);
 			}
 			for (int i = 0; i < 24; i++) {
-				if ((bop & (1 << i)) > 0)
+				if ((borderPattern & (1 << i)) > 0)
 					toDrawOn.SetPixel(x + borderX[i], y + borderY[i], border);
 			}
 			return true;
@@ -1012,7 +1012,7 @@ namespace RadarService {
 		internal bool Draw(Bitmap toDrawOn, double myew, double myns, double myz, double myheading, bool outdoors) {
 			if (startId != -1 || endId != -1)
 				UpdateCoords();
-			double angle1, angle2, dist1, dist2, startX, startY, endX, endY, mapdistdist;
+			double angle1, angle2, dist1, dist2, startX, startY, endX, endY, lineLength;
 			angle1 = Math.Atan2(startEW - myew, startNS - myns) - myheading;
 			angle2 = Math.Atan2(endEW - myew, endNS - myns) - myheading;
 			// Distance is scaled to pixels at 160 per unit outdoors and 480 indoors.
@@ -1023,21 +1023,21 @@ namespace RadarService {
 			startY = 60 - Math.Ceiling(Math.Cos(angle1) * dist1);
 			endX = 60 + Math.Floor(Math.Sin(angle2) * dist2);
 			endY = 60 - Math.Ceiling(Math.Cos(angle2) * dist2);
-			mapdistdist = Math.Sqrt((endX - startX) * (endX - startX) + (endY - startY) * (endY - startY));
+			lineLength = Math.Sqrt((endX - startX) * (endX - startX) + (endY - startY) * (endY - startY));
 			// An end more than 50 px out is moved along the line onto the radius-50 circle, using
 			// the sine rule on the triangle formed by the centre and both ends.
 			if (dist1 > 50) {
-				double subAngle = Math.Asin((dist1 * Math.Sin(angle1 - angle2)) / mapdistdist);
+				double subAngle = Math.Asin((dist1 * Math.Sin(angle1 - angle2)) / lineLength);
 				angle1 = angle2 - (Math.Asin((dist2 * Math.Sin(subAngle)) / 50.0) - subAngle);
 				dist1 = 50;
 				startX = 60 + Math.Floor(Math.Sin(angle1) * dist1);
 				startY = 60 - Math.Ceiling(Math.Cos(angle1) * dist1);
-				mapdistdist = Math.Sqrt((endX - startX) * (endX - startX) + (endY - startY) * (endY - startY));
+				lineLength = Math.Sqrt((endX - startX) * (endX - startX) + (endY - startY) * (endY - startY));
 			}
 			if (dist2 > 50) {
-				// mapdistdist still holds the distance from the possibly clipped start, so the
+				// lineLength still holds the distance from the possibly clipped start, so the
 				// start is clipped first.
-				double subAngle = Math.Asin((dist2 * Math.Sin(angle2 - angle1)) / mapdistdist);
+				double subAngle = Math.Asin((dist2 * Math.Sin(angle2 - angle1)) / lineLength);
 				angle2 = angle1 - (Math.Asin((dist1 * Math.Sin(subAngle)) / 50.0) - subAngle);
 				dist2 = 50;
 				endX = 60 + Math.Floor(Math.Sin(angle2) * dist2);

@@ -78,13 +78,13 @@ namespace RadarService
             }
 
             // calc the coords
-            int myx = 60 + (int)Math.Floor(Math.Sin(angle) * distance);
+            int x = 60 + (int)Math.Floor(Math.Sin(angle) * distance);
             // Screen y grows downward, so the cosine is subtracted to keep north at the top.
-            int myy = 60 - (int)Math.Ceiling(Math.Cos(angle) * distance);
+            int y = 60 - (int)Math.Ceiling(Math.Cos(angle) * distance);
 
             // The blip is dimmed when the height differs by more than 5, the same threshold
             // AtPlayerLevel uses.
-            return type.Draw(toDrawOn, myx, myy, (Math.Abs(myz - z) > 5));
+            return type.Draw(toDrawOn, x, y, (Math.Abs(myz - z) > 5));
         }
 
         /// <summary>
@@ -135,17 +135,17 @@ namespace RadarService
         {
             byte[] buffer = new byte[12];
 
-            IntPtr pos = Radar.Instance.GetPhysicsObject(id);
+            IntPtr pObj = Radar.Instance.GetPhysicsObject(id);
 
-            IntPtr pos132 = new IntPtr(pos.ToInt32() + 132);
-            Marshal.Copy(pos132, buffer, 0, 12);
+            IntPtr posPointer = new IntPtr(pObj.ToInt32() + 132);
+            Marshal.Copy(posPointer, buffer, 0, 12);
 
-            ew = (Marshal.ReadByte(pos, 79) * 8 + BitConverter.ToSingle(buffer, 0) / 24f - 1019.5) / 10.0;		// z-axis
-            ns = (Marshal.ReadByte(pos, 78) * 8 + BitConverter.ToSingle(buffer, 4) / 24f - 1019.5) / 10.0;		// y-axis
+            ew = (Marshal.ReadByte(pObj, 79) * 8 + BitConverter.ToSingle(buffer, 0) / 24f - 1019.5) / 10.0;		// x-axis
+            ns = (Marshal.ReadByte(pObj, 78) * 8 + BitConverter.ToSingle(buffer, 4) / 24f - 1019.5) / 10.0;		// y-axis
             z = BitConverter.ToSingle(buffer, 8);
 
-			// keep the cached landcody up to date
-			landCell = Marshal.ReadInt32(pos, 76);
+			// keep the cached landcell up to date
+			landCell = Marshal.ReadInt32(pObj, 76);
         }
     }
 
