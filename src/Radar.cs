@@ -200,7 +200,7 @@ namespace RadarService {
 			// as an Int16 at byte 14. Each entry is an Int16 cell number.
 			int pos = cellBlockInfo[12] * 2 + cellBlockInfo[13] * 8 + 48;
 			for (int i = 0; i < BitConverter.ToInt16(cellBlockInfo, 14); i++)
-				visibleCells.Add((int)BitConverter.ToInt16(cellBlockInfo, pos + i * 2));
+				visibleCells.Add(BitConverter.ToInt16(cellBlockInfo, pos + i * 2));
 		}
 
 		/// <summary>
@@ -340,7 +340,7 @@ namespace RadarService {
 			double eW = ((Marshal.ReadByte(pObj, 0x4f) * 8) + (posX / 24.0f) - 1019.5) / 10.0;
 			double nS = ((Marshal.ReadByte(pObj, 0x4e) * 8) + (posY / 24.0f) - 1019.5) / 10.0;
 			int landCell = Marshal.ReadInt32(pObj, 0x4c);
-			RadarObject toReturn = new RadarObject(type, landCell, eW, nS, (double)posZ);
+			RadarObject toReturn = new RadarObject(type, landCell, eW, nS, posZ);
 			lstObjects.Add(toReturn);
 			return toReturn;
 		}
