@@ -125,13 +125,14 @@ namespace RadarService {
 		void OnChangePortalMode(object sender, ChangePortalModeEventArgs e) {
 			if (!pending)
 				return;
-			UpdateVisibleCells();
 			pending = false;
+			UpdateVisibleCells();
 		}
 
 		void OnReleaseObject(object sender, ReleaseObjectEventArgs e) {
 			// Removal happens in a second pass because removing from a List during foreach throws.
-			// Every object following the released id is dropped, including duplicates.
+			// Every object following the released id is dropped, including duplicates, and so is
+			// every line with an end following it.
 			List<RadarObject> toRemove = new List<RadarObject>();
 			foreach (RadarObject obj in lstObjects) {
 				if (obj.Id == e.Released.Id)
@@ -139,6 +140,13 @@ namespace RadarService {
 			}
 			foreach (RadarObject obj in toRemove)
 				lstObjects.Remove(obj);
+			List<RadarLine> linesToRemove = new List<RadarLine>();
+			foreach (RadarLine line in lstLines) {
+				if (line.StartId == e.Released.Id || line.EndId == e.Released.Id)
+					linesToRemove.Add(line);
+			}
+			foreach (RadarLine line in linesToRemove)
+				lstLines.Remove(line);
 		}
 
 		void OnRegionChange3D(object sender, RegionChange3DEventArgs e) {
@@ -162,8 +170,10 @@ namespace RadarService {
 		/// Dropping both references makes the next Tick build a new HUD and bitmap.
 		/// </summary>
 		void OnGraphicsReset(object sender, EventArgs e) {
-			hudRadar.Enabled = false;
-			Host.Render.RemoveHud(hudRadar);
+			if (hudRadar != null) {
+				hudRadar.Enabled = false;
+				Host.Render.RemoveHud(hudRadar);
+			}
 			hudRadar = null;
 			bmpRadar = null;
 		}
@@ -232,8 +242,8 @@ namespace RadarService {
 				hudRadar = Host.Render.CreateHud(new Rectangle(x, Host.Actions.Region3D.Top, 120, 120));
 				bmpRadar = new Bitmap(120, 120);
 			}
-			Graphics g = Graphics.FromImage(bmpRadar);
-			g.Clear(Color.Transparent);
+			using (Graphics g = Graphics.FromImage(bmpRadar))
+				g.Clear(Color.Transparent);
 			// Same conversion as in AddObject: the map column is the cell's top byte times 8 plus
 			// the local X in 24-unit steps, shifted by 1019.5 and scaled down by 10. Because
 			// Landcell is a signed int, a top byte of 0x80 or more makes the quotient negative,
@@ -955,6 +965,10 @@ namespace RadarService {
 				endLandCell = Marshal.ReadInt32(pObj, 0x4c);
 			}
 		}
+
+		internal int StartId { get { return startId; } }
+
+		internal int EndId { get { return endId; } }
 
 		internal int StartLandCell {
 			get {

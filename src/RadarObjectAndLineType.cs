@@ -235,6 +235,9 @@ namespace RadarService
 
         internal bool Draw(Bitmap toDrawOn, double startX, double startY, double endX, double endY, bool dim)
         {
+            if (!enabled)
+                return false;
+
             // A line with any endpoint outside 3..116 is skipped entirely rather than clipped to
             // the radar.
             if (startX < 3 || startX >= 117 ||
@@ -248,8 +251,9 @@ namespace RadarService
             if (dim)
                 drawColor = Color.FromArgb(drawColor.R / 2, drawColor.G / 2, drawColor.B / 2);
 
-            Graphics g = Graphics.FromImage(toDrawOn);
-            g.DrawLine(new Pen(drawColor), (float)startX, (float)startY, (float)endX, (float)endY);
+            using (Graphics g = Graphics.FromImage(toDrawOn))
+            using (Pen pen = new Pen(drawColor))
+                g.DrawLine(pen, (float)startX, (float)startY, (float)endX, (float)endY);
 
             return true;
         }

@@ -132,14 +132,15 @@ public class RadarTests : IDisposable {
 	}
 
 	[Fact]
-	public void TheListHoldsAnObjectOnce_AndReleasedObjectsLeaveIt() {
+	public void TheListHoldsAnObjectOnce_AndReleasedObjectsAndTheirLinesLeaveIt() {
 		RadarObjType type = Blip("dot", Centre, Color.Red);
 		RadarObject still = Radar.Instance.AddObject(type, Cell, 84, 129, 0);
 		Radar.Instance.AddObject(still);
 		Radar.Instance.RemoveObject(still);
 		WorldObject mob = Game.CreateObject(0x5002, Cell, 84, 39, 0);
 		Radar.Instance.AddObject(type, mob);
-		Radar.Instance.AddObject(type, mob);
+		RadarObject copy = Radar.Instance.AddObject(type, mob);
+		Radar.Instance.AddLine(Radar.Instance.CreateLine("to mob", Color.Lime), copy, copy);
 		Game.Loop();
 		Assert.Equal(new[] { 0, Red }, new[] { Alpha(60, 30), Argb(60, 90) });
 		Game.ReleaseObject(mob);
@@ -227,6 +228,8 @@ public class RadarTests : IDisposable {
 	[Fact]
 	public void GraphicsResetDropsTheHud_AndTheNextTickMakesANewOne() {
 		Radar.Instance.AddObject(Blip("dot", Centre, Color.Red), Cell, 84, 129, 0);
+		// A reset before the first tick finds no HUD to drop.
+		Game.RaiseGraphicsReset();
 		Game.Loop();
 		Hud first = Screen;
 		Game.SetClientSize(1000, 600);
@@ -273,6 +276,9 @@ public class RadarTests : IDisposable {
 		RadarObjType disabled = Blip("off", Centre, Color.Red);
 		disabled.Enabled = false;
 		Radar.Instance.AddObject(disabled, Cell, 84, 129, 0);
+		RadarLineType disabledLine = Radar.Instance.CreateLine("off", Color.Red);
+		disabledLine.Enabled = false;
+		Radar.Instance.AddLine(disabledLine, Cell, 84, 106.5, 0, Cell, 84, 151.5, 0);
 		Radar.Instance.AddObject(Radar.Instance.CreateType("empty", new int[0], new int[0], new Color[0], new Color[0]), Cell, 84, 84, 0);
 		Game.Loop();
 		Assert.Equal(new[] { 0, 0 }, new[] { Screen.Alpha, Alpha(60, 30) });
